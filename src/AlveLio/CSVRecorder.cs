@@ -12,8 +12,8 @@ namespace AlveLio
 {
     public class CSVRecorder
     {
-        private static readonly string RootLocation = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\Morehouse Instrument Company\HCS\";
-        private static readonly string RecordLocation = RootLocation + @"Logs\";
+        private static readonly string RootLocation = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Morehouse Instrument Company", "HCS");
+        private static readonly string RecordLocation = Path.Combine(RootLocation, "Logs");
         private static readonly string FileName = "SYTANIXControlData ";
         private static readonly string fileExtension = ".csv";
         private static readonly string dateFormat = "yy-MM-dd";
@@ -27,6 +27,7 @@ namespace AlveLio
 
         public CSVRecorder(StateMachine Controller)
         {
+            Directory.CreateDirectory(RecordLocation);
             // Gather all files from root location
             IEnumerable<string> RootFiles = Directory.EnumerateFiles(RootLocation, fileSearchPattern, new EnumerationOptions() { RecurseSubdirectories = false, MatchCasing = MatchCasing.CaseSensitive });
 
@@ -60,7 +61,7 @@ namespace AlveLio
 
             // One file per local date. A recorder running past midnight keeps writing to the file
             // named for the day it was constructed.
-            RecordName = RecordLocation + FileName + DateTime.Now.ToString(dateFormat) + fileExtension;
+            RecordName = Path.Combine(RecordLocation, FileName + DateTime.Now.ToString(dateFormat) + fileExtension);
 
             if (!File.Exists(RecordName))
             {

@@ -4,9 +4,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Parameters;
 using Meters;
-using Controls;
 using GeneralEventArg;
-using Messages;
 
 namespace Switchboard
 {
@@ -381,7 +379,7 @@ namespace Switchboard
         {
         }
 
-        async Task<(List<(IMeters, double)> standards, List<(MeterChannel, double)> uuts)> ISwitchboard.GetStandardReadingsAsync()
+        async Task<(List<(IMeters, double)> StandardReadings, List<(MeterChannel, double)> UUTReadings)> ISwitchboard.GetStandardReadingsAsync()
         {
             return (new List<(IMeters, double)> { (CurrentStandardReadings[0].Item1, CurrentTotalStandardReadingLbs) }, new List<(MeterChannel, double)> { { (null, 0) } });
         }
