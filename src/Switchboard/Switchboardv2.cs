@@ -293,9 +293,9 @@ namespace Switchboard
                     }
                 }
 
-                // At most one zero tare is added per loop pass, so ReferenceTares grows toward
-                // References.Count without dropping existing tares.
-                if (ReferenceTares.Count < References.Count)
+                // Pads tares with zero to one per reference, without dropping existing tares, so
+                // CurrentStandardReadingsLbs has a tare for every reading of this pass.
+                while (ReferenceTares.Count < References.Count)
                     ReferenceTares.Add(0.0);
 
                 standardReadingTempList.ForEach(x => standardReadings.Add(x));
