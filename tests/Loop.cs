@@ -23,7 +23,11 @@ sealed class Loop : IDisposable
         ValveSoftness = -153, ValveBurstSoftness = -153, MaxPumpSpeed = 60,
     };
 
-    public static DevelopmentSwitchboard DevelopmentRig() => new DevelopmentSwitchboard(new List<double> { 0, 1 }, new List<string>());
+    /// <summary>
+    /// Built on the thread pool, as in the start, so that its model steps do not queue on the
+    /// test runner's few threads.
+    /// </summary>
+    public static DevelopmentSwitchboard DevelopmentRig() => Task.Run(() => new DevelopmentSwitchboard(new List<double> { 0, 1 }, new List<string>())).Result;
 
     public Loop(ISwitchboard switchboard, MachineParameters machine = null, string configurationVersion = ConfigruationVersions.V1)
     {
@@ -68,6 +72,8 @@ sealed class Loop : IDisposable
         }
         return true;
     }
+
+    public override string ToString() => $"{Controller.CurrentAutomateState} at {Controller.StandardReadingLbs:F1} lbf, pump {Controller.PumpSpeed}, plunger {Controller.PlungSpeed}, errors: {string.Join("; ", Errors)}";
 
     public void Dispose()
     {
