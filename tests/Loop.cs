@@ -24,10 +24,18 @@ sealed class Loop : IDisposable
     };
 
     /// <summary>
-    /// Built on the thread pool, as in the start, so that its model steps do not queue on the
-    /// test runner's few threads.
+    /// Built on a thread of its own with no synchronization context, as in the start, so that
+    /// its model steps run on the thread pool rather than queue on the test runner's few threads,
+    /// and its two-second start blocks no pool thread.
     /// </summary>
-    public static DevelopmentSwitchboard DevelopmentRig() => Task.Run(() => new DevelopmentSwitchboard(new List<double> { 0, 1 }, new List<string>())).Result;
+    public static DevelopmentSwitchboard DevelopmentRig()
+    {
+        DevelopmentSwitchboard rig = null;
+        var thread = new Thread(() => rig = new DevelopmentSwitchboard(new List<double> { 0, 1 }, new List<string>()));
+        thread.Start();
+        thread.Join();
+        return rig;
+    }
 
     public Loop(ISwitchboard switchboard, MachineParameters machine = null, string configurationVersion = ConfigruationVersions.V1)
     {
