@@ -68,7 +68,6 @@ namespace IOModules
         }
 
         public List<int[]> PinsTurnedOffByHeartbeat => Device.PinsTurnedOff;
-        public List<int[]> PinsTurnedOnByHeartbeat => Device.PinsTurnedOn;
         public DateTime LastHeartbeat => Device.LastHeartbeat;
         public int OpenConnections => Device.OpenConnections;
 

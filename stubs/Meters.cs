@@ -32,7 +32,6 @@ namespace Meters
         public event EventHandler<GeneralEventArgs> FatalError;
 
         public Dictionary<int, (int Channel, double Setpoint, double Resetpoint, bool Latch, bool Direction)> LimitSwitches { get; } = new Dictionary<int, (int, double, double, bool, bool)>();
-        public bool SetForRun { get; private set; }
 
         public void SetSignal(int channel, double mvv) => Signals[channel] = mvv;
 
@@ -52,8 +51,9 @@ namespace Meters
                 Tares[signal.Key] = signal.Value;
         }
 
-        public void SetSettingsForRun() => SetForRun = true;
-        public void RestoreSettings() => SetForRun = false;
+        // The stand-in has no run settings to change.
+        public void SetSettingsForRun() { }
+        public void RestoreSettings() { }
 
         public void Dispose() { }
     }
