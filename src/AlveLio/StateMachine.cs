@@ -478,11 +478,16 @@ namespace AlveLio
                     LoopPressCorreciton = Switchboard.LoopPress;
                 }
 
-                // Leaving fine control first checks the plunger stroke; if a reset is needed,
-                // SetPointChanged stays true so this block runs again after the reset finishes.
+                // Leaving fine control first stops the plunger, which coarse control does not
+                // drive, and checks the plunger stroke; if a reset is needed, SetPointChanged
+                // stays true so this block runs again after the reset finishes.
                 if (SetPoint != LastSetPoint && CurrentAutomateState != AutomateState.CoarseControl)
                 {
-                    if (CurrentAutomateState == AutomateState.FineControl) PlungResetNeeded = CheckForPlungerResetNeeded();
+                    if (CurrentAutomateState == AutomateState.FineControl)
+                    {
+                        PlungerControl.Stop();
+                        PlungResetNeeded = CheckForPlungerResetNeeded();
+                    }
                     CurrentAutomateState = AutomateState.CoarseControl;
                     NewControlState = true;
                     if (PlungResetNeeded) return;
