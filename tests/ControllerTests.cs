@@ -56,12 +56,17 @@ public class ControllerTests
 
         Assert.True(loop.GoTo(0), loop.ToString());
         Assert.InRange(loop.Controller.StandardReadingLbs, -ReadingBandLbs, ReadingBandLbs);
+        Assert.Equal(0, loop.Controller.PlungSpeed); // stopped on leaving fine control
 
         recording.Calls.Clear();
         Assert.True(loop.Controller.StopLoopAsync().Wait(TimeSpan.FromSeconds(30)));
 
         var expected = new[] { "TurnPumpOff", "PlungStop", "OpenJackDrainValve", "OpenSysSlowDrainValve", "OpenSysFastDrainValve", "PlungRetract" };
-        Assert.Equal(expected, recording.Names().Where(expected.Contains).Distinct());
+        var names = recording.Names();
+        int found = 0;
+        foreach (var name in names)
+            if (found < expected.Length && name == expected[found]) found++;
+        Assert.True(found == expected.Length, string.Join(",", names));
         Assert.Equal(new object[] { StateMachine.DefaultRetractPos, rig.PlungMaxResetSpeed }, recording.Calls.Last(x => x.Name == "PlungRetract").Args);
         Assert.Equal(0, rig.PumpSpeed);
         Assert.False(loop.Controller.Controlling);
