@@ -27,6 +27,22 @@ public class ControllerTests
     }
 
     [Fact]
+    public void A1_SecondStartRunsNoSecondLoop()
+    {
+        var rig = Recording.Wrap(Loop.DevelopmentRig(), out var recording);
+        using var loop = new Loop(rig);
+        recording.Calls.Clear();
+
+        loop.Command(0);
+        loop.Controller.Start();
+        int scans = loop.Scans;
+        Assert.True(loop.WaitFor(() => loop.Scans > scans + 5));
+
+        // Each loop thread turns the light off once as it starts.
+        Assert.Equal(1, recording.Names().Count(x => x == "TurnLightOff"));
+    }
+
+    [Fact]
     public void A2_DescendsToLowerForceThroughSlowDrain()
     {
         using var loop = new Loop(Loop.DevelopmentRig());
@@ -70,6 +86,27 @@ public class ControllerTests
         Assert.Equal(new object[] { StateMachine.DefaultRetractPos, rig.PlungMaxResetSpeed }, recording.Calls.Last(x => x.Name == "PlungRetract").Args);
         Assert.Equal(0, rig.PumpSpeed);
         Assert.False(loop.Controller.Controlling);
+    }
+
+    [Fact]
+    public void A3_ConstructionDrainsUntilLoopPressureStopsFalling()
+    {
+        var rig = new StandIns();
+        var board = rig.V2();
+        rig.IO.SetAnalogInput(2, 1, 400);
+        var falling = Task.Run(async () =>
+        {
+            for (double pressure = 350; pressure >= 0; pressure -= 50)
+            {
+                await Task.Delay(100);
+                rig.IO.SetAnalogInput(2, 1, pressure);
+            }
+        });
+
+        using var loop = new Loop(board);
+
+        Assert.Equal(0, loop.Controller.LoopPress);
+        falling.Wait();
     }
 
     [Fact]
@@ -200,6 +237,20 @@ public class ControllerTests
     }
 
     [Fact]
+    public void A8_ConstructionSetsTheContactThresholdAndTampdown()
+    {
+        var rig = new StandIns();
+        using var loop = new Loop(rig.V2(), newInstrument: false);
+        Assert.Equal(1, loop.Controller.OvershootTampdown);
+
+        // 2 lbf is under the contact threshold, 1 psi of 10000 (23.75 lbf): a set point of 1 lbf
+        // is approached from below.
+        rig.Load(2);
+        loop.Controller.UpdateSetPoint(1, true);
+        Assert.True(loop.Controller.Ascending);
+    }
+
+    [Fact]
     public void A8_SpeedMapLookup()
     {
         var map = new double[,] { { 0, 1 }, { 1000, 3 }, { 2000, 7 } };
@@ -231,6 +282,17 @@ public class ControllerTests
             Assert.False(loop.GoTo(300000, 10));
             Assert.EndsWith("SetPoint too high", Assert.Single(loop.Errors));
             Assert.False(loop.Controller.Controlling);
+        }
+
+        // The same error while the pump runs: the loop ends with the pump off and the load drained.
+        using (var loop = new Loop(Loop.DevelopmentRig()))
+        {
+            loop.Command(20000);
+            Assert.True(loop.WaitFor(() => loop.Controller.PumpSpeed > 0), loop.ToString());
+            loop.Controller.UpdateSetPoint(300000, true);
+            Assert.True(SpinWait.SpinUntil(() => !loop.Errors.IsEmpty, 30000));
+            Assert.Equal(0, loop.Controller.PumpSpeed);
+            Assert.False(loop.Controller.Contact);
         }
     }
 

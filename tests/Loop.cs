@@ -37,14 +37,14 @@ sealed class Loop : IDisposable
         return rig;
     }
 
-    public Loop(ISwitchboard switchboard, MachineParameters machine = null, string configurationVersion = ConfigruationVersions.V1)
+    public Loop(ISwitchboard switchboard, MachineParameters machine = null, string configurationVersion = ConfigruationVersions.V1, bool newInstrument = true)
     {
         machine ??= DevelopmentMachine();
         Controller = new StateMachine(machine, switchboard, configurationVersion,
             TimeSpan.FromMilliseconds(500), new double[,] { { 0, 10 }, { 10000, 10 } }, new double[,] { { 0, 10 }, { 10000, 10 } },
             0.001, 200, 1, 0.01, 1, 25, 100, 1, new double[] { 0, 0, 0 }, 1, 1, 5, 0.001, 0.01, 0.0005);
         Controller.SettleRangeReadingFraction = 0.0005;
-        Controller.NewInstrument(machine);
+        if (newInstrument) Controller.NewInstrument(machine);
         Controller.FatalError += (sender, e) => Errors.Enqueue(e.Message);
         Controller.ReferenceBeingRead += (sender, e) => { };
         Controller.NewDataAvailable += (sender, e) => { OnScan(); Interlocked.Increment(ref scans); };

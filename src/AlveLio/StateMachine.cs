@@ -215,6 +215,7 @@ namespace AlveLio
             PlungerMinIntegralEngagmentRange = plungerMinIntegralEngagmentRange;
             PlungerMaxIntegralEngagmentRange = plungerMaxIntegralEngagmentRange;
             PlungerMinControlError = plungerMinControlError;
+            _OvershootTampdown = overshootTampdown;
             // Validate configuration version
             var configurationVersions = typeof(ConfigruationVersions).GetFields(BindingFlags.Public | BindingFlags.Static | BindingFlags.FlattenHierarchy)
                 .Where(fi => fi.IsLiteral && !fi.IsInitOnly && fi.FieldType == typeof(string)).Select(x => (string)x.GetRawConstantValue()).ToList();
@@ -312,9 +313,6 @@ namespace AlveLio
         }
         private void MainLoop()
         {
-            // A second call returns at once, so only one loop thread drives the hardware.
-            if (MainLoopRunning) { return; }
-
             if (!Switchboard.ReadyToRun)
             {
                 throw new ApplicationException("No References Connected");
@@ -876,6 +874,9 @@ namespace AlveLio
                 try
                 {
                     Switchboard.HeartbeatReset();
+                    // Marked running before the thread starts, so a second Start returns at once
+                    // and only one loop thread drives the hardware.
+                    MainLoopRunning = true;
                     System.Threading.Thread mainLoopThread = new System.Threading.Thread(() => SafeMainLoop());
                     mainLoopThread.Start();
                     
@@ -897,6 +898,15 @@ namespace AlveLio
             catch (System.Exception e)
             {
                 Controlling = false;
+                // The rig is left as the loop's own exit leaves it: pump off, plunger stopped and
+                // the load drained. A rig that fails again here does not hide the first error.
+                try
+                {
+                    Switchboard.TurnPumpOff();
+                    Switchboard.PlungStop();
+                    RemoveLoad(true);
+                }
+                catch (System.Exception) { }
                 MainLoopRunning = false;
                 FatalError.Invoke(this, new GeneralEventArg.GeneralEventArgs(e.Source + ": " + e.Message, GeneralEventArg.GeneralEventArgs.ErrorLevel.Error));
             }
@@ -956,9 +966,9 @@ namespace AlveLio
             }
             else
             {
-                var lastLoopPressure = LoopPress;
+                var lastLoopPressure = double.PositiveInfinity;
                 // Without the load cell, draining ends when loop pressure stops falling between
-                // two readings 500 ms apart; a flat or rising reading ends it at once.
+                // two readings 500 ms apart; the first comparison is made after the first wait.
                 while (LoopPress - lastLoopPressure < 0)
                 {
                     lastLoopPressure = LoopPress;
@@ -1089,7 +1099,7 @@ namespace AlveLio
             UpdateSettleRange();
             // Workers are built if any of them is missing; otherwise they are updated in place and
             // keep their lookback data.
-            if (PumpControl == null || PumpControl == null || ValveControl == null || PlungerResetControl == null) CreateControlWorkers();
+            if (PlungerControl == null || PumpControl == null || ValveControl == null || PlungerResetControl == null) CreateControlWorkers();
             else
             {
                 ContactMin = Machine.MaxSysPress * ContactMinFraction;
@@ -1103,6 +1113,7 @@ namespace AlveLio
 
         public void CreateControlWorkers()
         {
+            ContactMin = Machine.MaxSysPress * ContactMinFraction;
             PlungerControl = new ContinuousController(
                 0, Switchboard.PlungMaxSpeed, Switchboard.PlungSpeedRes, Machine.PlungerSoftness, 1500,
                 speed => Switchboard.PlungSetSpeed(speed),
