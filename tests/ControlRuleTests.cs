@@ -25,6 +25,26 @@ public class ControlRuleTests
     }
 
     [Fact]
+    public void E1_NormalPIDIntegralGainDoesNotCompoundWhileOvershot()
+    {
+        var controller = new ContinuousControllerNormalPID(10, 0.01, 1, x => { }) { SetPoint = 1000 };
+        var now = DateTime.Now;
+        void Scan(double pressure)
+        {
+            now = now.AddMilliseconds(50);
+            controller.Control(now, TimeSpan.FromMilliseconds(50), new[] { 0.0 }, pressure, 1, false, 0, true, DateTime.MinValue, 10000);
+        }
+
+        Scan(995); // within the engagement range (10 psi): the integral engages
+        double engaged = controller.GainI;
+        Assert.True(engaged > 0);
+        // Overshot by more than the engagement range, at a slow speed, for several scans.
+        for (int i = 0; i < 5; i++)
+            Scan(1020);
+        Assert.True(controller.GainI <= 2 * engaged, $"{controller.GainI} against {engaged}");
+    }
+
+    [Fact]
     public void E2_PidProportionalIntegralPerMillisecondDerivativeAndClamp()
     {
         var pid = new Pid(2, 0.5, 3, 100, -100) { SetPoint = 10, ProcessVariable = 4 };
@@ -172,7 +192,7 @@ public class ControlRuleTests
         {
             "close jack drain", "close jack fill", "open slow drain", "open slow drain", "open fast drain", "retract 0.75",
             "stop plunger", "close drains", "pump 0.333", "close jack fill", "pump off", "plunger -2", "plunger -2", "open jack drain",
-            "open jack drain", "open jack fill",
+            "open jack drain", "open jack fill", "stop plunger",
         }, log);
     }
 
@@ -202,7 +222,27 @@ public class ControlRuleTests
         Assert.Equal(new[]
         {
             "close jack drain", "close jack fill", "open slow drain", "open fast drain", "retract 0.25", "stop plunger", "close drains",
-            "pump 0.333", "pump off", "plunger -2", "open jack fill", "plunger -2", "plunger 2", "open jack drain", "plunger 2",
+            "pump 0.333", "pump off", "plunger -2", "open jack fill", "plunger -2", "plunger 2", "open jack drain", "stop plunger",
         }, log);
+    }
+
+    [Fact]
+    public void A4_PlungerResetterWaitsForTheRetractToHappen()
+    {
+        double position = 0.9;
+        var resetter = new PlungerResetter(x => { }, () => { }, target => { }, () => { }, () => { }, () => { }, () => { }, () => { }, () => { }, () => { }, () => { }, x => { }, () => position);
+        void Cycle(PlungerResetter.State state)
+        {
+            resetter.Control(true, false, 400, 0, 300, 0, 0.1, 2);
+            Assert.Equal(state, resetter.CurrentState);
+        }
+
+        Cycle(PlungerResetter.State.WaitingForDrain);
+        Cycle(PlungerResetter.State.Retract);
+        Cycle(PlungerResetter.State.WaitingForRetract);
+        Cycle(PlungerResetter.State.WaitingForRetract); // not started one cycle after the command
+        position = 0.25;
+        Cycle(PlungerResetter.State.WaitingForRetract); // moved
+        Cycle(PlungerResetter.State.RetractDone); // and still
     }
 }

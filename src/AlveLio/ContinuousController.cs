@@ -584,7 +584,7 @@ namespace AlveLio
                 && (currentData.PlungerSpeed/currentData.PressDeriv) > 0)
             {
                 TuningData.Enqueue(currentData);
-                if (TuningData.ElementAt(TuningData.Count-1).TimeStamp - TuningData.ElementAt(0).TimeStamp > MaxLookBackTime)
+                while (TuningData.ElementAt(TuningData.Count-1).TimeStamp - TuningData.ElementAt(0).TimeStamp > MaxLookBackTime)
                 {
                     TuningData.Dequeue();
                 }

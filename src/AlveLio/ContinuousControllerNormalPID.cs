@@ -128,6 +128,12 @@ namespace AlveLio
                 // For example, with GainP 0.0008 this gives GainI = 0.0008 * 0.1 / 2000 = 4e-8.
                 GainI = GainP * .1 / 2000;
             }
+            else
+            {
+                // Outside the range the integral is disengaged, so the overshoot multiplier below
+                // never compounds across scans.
+                GainI = 0;
+            }
 
             if (SystemOvershot(ascendingPolarity))
             {
@@ -257,7 +263,7 @@ namespace AlveLio
             {
                 TuningData.Enqueue(currentData);
 
-                if (TuningData.ElementAt(TuningData.Count - 1).TimeStamp - TuningData.ElementAt(0).TimeStamp > MaxLookBackTime)
+                while (TuningData.ElementAt(TuningData.Count - 1).TimeStamp - TuningData.ElementAt(0).TimeStamp > MaxLookBackTime)
                 {
                     TuningData.Dequeue();
                 }

@@ -317,6 +317,9 @@ namespace AlveLio
             else
             {
                 this.OnLookbackDataNoContact.Enqueue(currentData);
+                // Trimmed to the lookback window, as the system window is.
+                while (currentData.TimeStamp - this.OnLookbackDataNoContact.Peek().TimeStamp > MaxLookBackTime)
+                    this.OnLookbackDataNoContact.Dequeue();
             }
         }
 
@@ -595,7 +598,7 @@ namespace AlveLio
         {
             this.BurstingLookbackData.Enqueue(
                 new BurstLookbackInfo(
-                    this.LastTurnOffTime - SystemLookbackData.ElementAt(SystemLookbackData.Count - 1).TimeStamp,
+                    SystemLookbackData.ElementAt(SystemLookbackData.Count - 1).TimeStamp - this.LastTurnOffTime,
                     this.LastTurnOffPressure,
                     SystemLookbackData.ElementAt(SystemLookbackData.Count - 1).JackPress));
         }

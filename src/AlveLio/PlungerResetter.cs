@@ -12,6 +12,10 @@ namespace AlveLio
         private Timer StateTimer = new Timer();
         private double ResetPlungBeginPos;
         /// <summary>
+        /// Plunger position when the retract was commanded
+        /// </summary>
+        private double RetractStartPos;
+        /// <summary>
         /// Number to add to the jack pressure to predict loop pressure before pumping starts
         /// </summary>
         private double LoopPressureCorrection;
@@ -172,6 +176,7 @@ namespace AlveLio
                     } else if(retractToPos < MaxRetractPos) {
                         retractToPos = MaxRetractPos;
                     }
+                    this.RetractStartPos = this.GetPlungerPos();
                     this.RetractPlunger(retractToPos);
                     this.ResetPlungBeginPos = this.GetPlungerPos();
                     this.CurrentState = State.WaitingForRetract;
@@ -179,9 +184,10 @@ namespace AlveLio
 
                 case State.WaitingForRetract:
                     Logger.Trace("Waiting for retract");
-                    // The retract counts as finished once two cycles in a row read the same
+                    // The retract counts as finished once the plunger has left the position it
+                    // had when the retract was commanded and two cycles in a row read the same
                     // plunger position.
-                    if(GetPlungerPos() == ResetPlungBeginPos) {
+                    if(GetPlungerPos() == ResetPlungBeginPos && GetPlungerPos() != RetractStartPos) {
                         this.CurrentState = State.RetractDone;
                     }
                     ResetPlungBeginPos = GetPlungerPos();
@@ -294,11 +300,12 @@ namespace AlveLio
                         // sign that the circuits have balanced.
                         if ((ascending ? 1 : -1) * jackPressDeriv > Math.Abs(this.ControlJackStartDeriv) * 3) {
                             this.OpenJackDrainValve();
+                            this.StopPlunger();
                             this.CurrentState = State.Complete;
                         }
-                        // This runs even on the cycle that reaches Complete, so the plunger is
-                        // left moving. Complete has no case, so later calls do nothing.
-                        if (ascending)
+                        // Until then the plunger is driven in the travel direction. Complete has
+                        // no case, so later calls do nothing.
+                        else if (ascending)
                             this.SetPlungerSpeed(plungerMaxSpeed);
                         else
                             this.SetPlungerSpeed(-plungerMaxSpeed);
@@ -319,6 +326,8 @@ namespace AlveLio
                     Logger.Trace("Draining from jack");
                     if(Math.Abs(jackPressDeriv) > Math.Abs(this.ControlJackStartDeriv) * 3) {
                         this.OpenJackFillValve();
+                        // The plunger still runs from PressureEqualize: it is stopped here.
+                        this.StopPlunger();
                         this.CurrentState = State.Complete;
                     }
                     break;
@@ -331,9 +340,9 @@ namespace AlveLio
         public void Reset()
         {
             this.CurrentState = State.Idle;
-            // JackPressDerivLookback is kept across resets. Its old samples are trimmed only one
-            // per call.
+            // Both windows are cleared, so the next sequence's Max() sees only its own samples.
             this.LoopPressDerivLookback.Clear();
+            this.JackPressDerivLookback.Clear();
         }
 
         /// <summary>
@@ -346,7 +355,7 @@ namespace AlveLio
             this.LoopPressDerivLookback.Enqueue(currentLoopDeriv);
 
             // Trim the data down to look back at the desired max deriv range
-            if(this.LoopPressDerivLookback.ElementAt(this.LoopPressDerivLookback.Count - 1).TimeStamp - this.LoopPressDerivLookback.Peek().TimeStamp > this.MaxLookbackTime)
+            while(this.LoopPressDerivLookback.ElementAt(this.LoopPressDerivLookback.Count - 1).TimeStamp - this.LoopPressDerivLookback.Peek().TimeStamp > this.MaxLookbackTime)
             {
                 this.LoopPressDerivLookback.Dequeue();
             }
@@ -354,7 +363,7 @@ namespace AlveLio
             this.JackPressDerivLookback.Enqueue(currentJackDeriv);
 
             // Trim the data down to look back at the desired max deriv range
-            if(this.JackPressDerivLookback.ElementAt(this.JackPressDerivLookback.Count - 1).TimeStamp - this.JackPressDerivLookback.Peek().TimeStamp > this.MaxLookbackTime)
+            while(this.JackPressDerivLookback.ElementAt(this.JackPressDerivLookback.Count - 1).TimeStamp - this.JackPressDerivLookback.Peek().TimeStamp > this.MaxLookbackTime)
             {
                 this.JackPressDerivLookback.Dequeue();
             }
