@@ -69,10 +69,6 @@ namespace AlveLio
                 stream.Dispose();
             }
 
-            // Subscription happens before old files are pruned, so a failing delete leaves the
-            // handler attached.
-            Controller.NewDataAvailable += RecordData;
-
             List<string> FileList = Directory.GetFiles(RecordLocation, fileSearchPattern).ToList();
 
             if (FileList.Count > MaxDataFiles)
@@ -88,6 +84,9 @@ namespace AlveLio
                     File.Delete(Path.Combine(RecordLocation, FileList[i]));
                 }
             }
+
+            // Subscription comes last, so a constructor that fails leaves no handler attached.
+            Controller.NewDataAvailable += RecordData;
         }
 
         public class DataToRecord
@@ -136,9 +135,9 @@ namespace AlveLio
             using (var csvFile = new StreamWriter(stream))
             using (var csv = new CsvWriter(csvFile, CultureInfo.InvariantCulture, false))
             {
-                // The header is written only on this instance's first record. Appending to an
-                // existing day's file adds a second header row mid-file.
-                if (firstRecord)
+                // The header is written only on this instance's first record, and only into an
+                // empty file, so appending to an existing day's file adds no second header row.
+                if (firstRecord && stream.Length == 0)
                 {
                     csv.WriteHeader<DataToRecord>();
                     csv.NextRecord();
