@@ -69,7 +69,7 @@ public class ComponentTests
     {
         var io = IO();
         var light = new ProOpenLight(io, "0,1,0,2", polarity);
-        Assert.Equal((false, false, 0), (io.GetOutput(0, 1), io.GetOutput(0, 2), light.State));
+        Assert.Equal((!polarity, !polarity, 0), (io.GetOutput(0, 1), io.GetOutput(0, 2), light.State));
 
         light.TurnOn();
         Assert.Equal((polarity, 1), (io.GetOutput(0, 1), light.State));
@@ -88,13 +88,18 @@ public class ComponentTests
     {
         var io = IO();
         var proOpen = new ProOpenPump(io, "1,6", polarity);
+        Assert.Equal(!polarity, io.GetOutput(1, 6));
         proOpen.TurnOn();
+        Assert.Equal(polarity, io.GetOutput(1, 6));
         proOpen.TurnOff();
         Assert.Equal(!polarity, io.GetOutput(1, 6));
         proOpen.TurnOn();
         Assert.Equal(polarity, io.GetOutput(1, 6));
 
+        // The driver's outputs already read true (the pump off for polarity false) when it is built.
         var stepper = Stepper();
+        stepper.SetOutput(true, 0);
+        stepper.SetOutput(true, 1);
         var stepperPump = new StepperPump(stepper, 0, polarity);
         stepperPump.TurnOn();
         Assert.Equal(polarity, stepper.GetOutput(0));
@@ -121,6 +126,15 @@ public class ComponentTests
             valve.Close();
             Assert.Equal((!polarity, !polarity), (output(), valve.State));
         }
+
+        // Built on a driver whose output already reads a state, the valve reports the state that
+        // Open or Close would have set.
+        foreach (bool output in new[] { true, false })
+        {
+            var driver = Stepper();
+            driver.SetOutput(output, 1);
+            Assert.Equal(output, new StepperShutoffValve(driver, "", polarity).State);
+        }
     }
 
     [Fact]
@@ -146,7 +160,7 @@ public class ComponentTests
         Assert.Equal((0, -2000.0), (stepper.FedToSensor, stepper.GetPos()));
 
         plunger.MoveTo(0.3, 5);
-        Assert.Equal((2400.0, 10.0), (stepper.GetPos(), stepper.Velocity));
+        Assert.Equal((-2400.0, 10.0, 0.3), (stepper.GetPos(), stepper.Velocity, plunger.Position));
         plunger.Retract(0.125, 100);
         Assert.Equal((-1000.0, 50.0, 0.125), (stepper.GetPos(), stepper.Velocity, plunger.Position));
     }

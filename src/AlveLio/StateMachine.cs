@@ -1117,7 +1117,7 @@ namespace AlveLio
             PlungerControl = new ContinuousController(
                 0, Switchboard.PlungMaxSpeed, Switchboard.PlungSpeedRes, Machine.PlungerSoftness, 1500,
                 speed => Switchboard.PlungSetSpeed(speed),
-                OvershootTampdown, setpoint => Switchboard.PlungMoveTo(-(Switchboard.PlungPos - setpoint), Switchboard.PlungMaxSpeed),
+                OvershootTampdown, setpoint => Switchboard.PlungMoveTo(Switchboard.PlungPos - setpoint, Switchboard.PlungMaxSpeed),
                 PlungerGainPToGainIRatio, PlungerLowPressureGainIMultiplier, PlungerDifficultPressure,
                 PlungerMinControlPressure, PlungerLowPressureDrawbackMoveBackRatio,
                 PlungerLowPressureMoveNultiplierCoeffs, PlungerDescendingGainIMultiplier,

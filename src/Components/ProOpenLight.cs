@@ -39,7 +39,7 @@ namespace Components
 
 
             }
-            catch (ArgumentOutOfRangeException e)
+            catch (IndexOutOfRangeException e)
             {
                 throw new ArgumentException("Invalid address", e);
             }
@@ -50,10 +50,9 @@ namespace Components
             Connection = (ProOpen)connection;
             try
             {
-                // Both outputs are written false at start-up, whatever the polarity. TurnOff
-                // instead writes !Polarity.
-                Connection.SetOutput(ModuleSolid, PinSolid, false);
-                Connection.SetOutput(ModuleFlash, PinFlash, false);
+                // Both outputs are written off (!Polarity) at start-up, as TurnOff writes them.
+                Connection.SetOutput(ModuleSolid, PinSolid, !Polarity);
+                Connection.SetOutput(ModuleFlash, PinFlash, !Polarity);
                 State = 0;
 
             }

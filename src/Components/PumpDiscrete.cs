@@ -55,9 +55,8 @@ namespace Components
             Pin = Convert.ToInt32(split[1]);
 
             //set pump to on and off very quickly to make pump work correctly.
-            State = true;
+            State = Polarity;
             TurnOff();
-            State = false;
         }
 
         /// <summary>
@@ -144,7 +143,7 @@ namespace Components
                 }
                 else //and the polarity is false.... 
                 {
-                    State = false; //then the right valves our on.
+                    State = true; //then the right valves are on, which TurnOff writes as true.
                 }
             }
             else //if it is false...
@@ -155,7 +154,7 @@ namespace Components
                 }
                 else  //and the polarity is false.
                 {
-                    State = true; // then the left valves are on.
+                    State = false; // then the left valves are on, which TurnOn writes as false.
                 }
             }
 

@@ -147,7 +147,7 @@ namespace Components
             {
                 if (polarity) //and the polarity is true
                 {
-                    State = false; //..., then currently the valves are off.
+                    State = true; //..., then currently the valves are on.
                 }
                 else //and the polarity is false.... 
                 {
@@ -158,7 +158,7 @@ namespace Components
             {
                 if (polarity) //and the polarity is true.
                 {
-                    State = true; //then valves are on.
+                    State = false; //then valves are off.
                 }
                 else  //and the polarity is false.
                 {

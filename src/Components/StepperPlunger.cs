@@ -211,9 +211,8 @@ namespace Components
             if (Math.Abs(property) > (Math.Max(Math.Max(_MaxSpeed, _MaxLowPressureRetractSpeed), _ResetSpeed)))
                 property = Math.Max(Math.Max(_MaxSpeed, _MaxLowPressureRetractSpeed), _ResetSpeed) * Math.Sign(property);
             Connection.SetVelocity(property);
-            // Unlike Zero and Retract, this target is not negated, so the caller's sign carries
-            // straight through to the driver.
-            Connection.MoveTo((int)(position * _MaxClose));
+            // As in Zero and Retract, the target is negated for the driver.
+            Connection.MoveTo((int)(-_MaxClose * position));
         }
 
         public void Retract(double position, double speed)
