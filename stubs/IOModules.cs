@@ -62,8 +62,8 @@ namespace IOModules
 
         public void HeartbeatReset(List<int[]> pinsTurnedOff, List<int[]> pinsTurnedOn)
         {
-            Device.PinsTurnedOff = pinsTurnedOff;
-            Device.PinsTurnedOn = pinsTurnedOn;
+            Device.PinsTurnedOff = new List<int[]>(pinsTurnedOff);
+            Device.PinsTurnedOn = new List<int[]>(pinsTurnedOn);
             Device.LastHeartbeat = DateTime.Now;
         }
 

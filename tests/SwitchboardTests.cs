@@ -6,12 +6,19 @@ public class SwitchboardTests
     /// <summary>A meter type listed as not fit to be a reference.</summary>
     class ScaleMeter : DummyMeter { }
 
+    /// <summary>A meter that answers a read with no readings.</summary>
+    class SilentMeter : DummyMeter, IMeters
+    {
+        public new Task<List<double>> ReadNetValueAsync(List<string> units, List<int> channels) => Task.FromResult<List<double>>(null);
+    }
+
     [Fact]
     public void C1_Switchboardv2DrivesTheStandInDevices()
     {
         var rig = new StandIns();
         using var board = rig.V2();
         Assert.True(board.ReadyToRun);
+        Assert.Equal(4, rig.IO.PinsTurnedOffByHeartbeat.Count); // armed with the pins at construction
 
         board.OpenJackDrainValve();
         board.OpenJackFillValve();
@@ -82,6 +89,38 @@ public class SwitchboardTests
         Assert.Equal(15000, board.CurrentTotalStandardReadingLbs, 6);
     }
 
+    [Theory]
+    [InlineData(1)]
+    [InlineData(2)]
+    public void C1_C2_ReferencesOfMixedMetersAreReadInReferenceOrder(int version)
+    {
+        // Two channels of one meter, with a single meter between them.
+        var rig = new StandIns();
+        var meter = new DummyMeter();
+        MeterChannel first = new MeterChannel(meter, 1), second = new MeterChannel(meter, 2);
+        rig.References.Clear();
+        rig.References.Add((first, StandIns.Cell));
+        rig.References.Add((rig.Meter, StandIns.Cell));
+        rig.References.Add((second, StandIns.Cell));
+        using ISwitchboard board = version == 1 ? rig.V1() : rig.V2();
+        meter.SetSignal(1, 0.4);
+        rig.Meter.SetSignal(0, 0.2);
+        meter.SetSignal(2, 0.1);
+        board.ReferenceTares = new List<double> { 0, 0.05, 0 };
+
+        var (standards, _) = board.GetStandardReadingsAsync().Result;
+
+        Assert.Equal(new List<(IMeters, double)> { (first, 0.4), (rig.Meter, 0.2), (second, 0.1) }, standards);
+        Assert.Equal(new List<(IMeters, double)> { (first, 10000), (rig.Meter, 3750), (second, 2500) },
+            board.CurrentStandardReadingsLbs.Select(x => (x.Item1, Math.Round(x.Item2, 6))).ToList());
+
+        // A meter that gives no reading fails the read instead of dropping out of the total.
+        var silent = new StandIns();
+        silent.References[0] = (new SilentMeter(), StandIns.Cell);
+        using ISwitchboard silentBoard = version == 1 ? silent.V1() : silent.V2();
+        Assert.Throws<IOException>(() => silentBoard.GetCurrentTotalStandardReadingLbs());
+    }
+
     [Fact]
     public void C1_LimitSwitchesSplitTheForceAndSetTheCorrectedPressureTrip()
     {
@@ -128,6 +167,7 @@ public class SwitchboardTests
     {
         var rig = new StandIns();
         using var board = rig.V1();
+        Assert.Equal(4, rig.IO.PinsTurnedOffByHeartbeat.Count); // armed with the pins at construction
 
         rig.Stepper.SetAnalog(100);
         Assert.Equal(100, board.LoopPress);

@@ -108,7 +108,7 @@ namespace Switchboard
             }
         }
         public List<(MeterChannel, double)> CurrentReadingsForUUTsForSwitchboardToRead { get; set; }
-        public List<(MeterChannel, string)> UUTsForSwitchboardToRead { get; set; }
+        public List<(MeterChannel, string)> UUTsForSwitchboardToRead { get; set; } = new List<(MeterChannel, string)>();
         public bool PlungCloseSensor => PlungerCloseSensor.State; //true activated
         public bool PlungOpenSensor => PlungerOpenSensor.State; //true activated
 
@@ -162,7 +162,6 @@ namespace Switchboard
                 connectionNames.Add(IOModule1.ConnectionName);
                 VFD1 = new FujiMiniVFD(connections[2]);
                 connectionNames.Add(VFD1.ConnectionName);
-                HeartbeatReset();
 
                 //Device Setup
                 Plunger = new StepperPlunger(StepperDriver1, 1, stepperRatio, plungerRange);
@@ -187,6 +186,8 @@ namespace Switchboard
                 PinsTurnedOffByHeartbeat.Add(new int[] { Convert.ToInt32(JackFillValveAddress.Split(',')[0]), Convert.ToInt32(JackFillValveAddress.Split(',')[1]) });
                 PinsTurnedOffByHeartbeat.Add(new int[] { Convert.ToInt32(JackDrainValveAddress.Split(',')[0]), Convert.ToInt32(JackDrainValveAddress.Split(',')[1]) });
                 PinsTurnedOffByHeartbeat.Add(new int[] { Convert.ToInt32(SysSlowDrainValveAddress.Split(',')[0]), Convert.ToInt32(SysSlowDrainValveAddress.Split(',')[1]) });
+                // Armed once the pin lists are filled.
+                HeartbeatReset();
 
                 Connections = connectionNames;
 
@@ -206,6 +207,8 @@ namespace Switchboard
                     StepperDriver1.Dispose();
                 if (IOModule1 is not null)
                     IOModule1.Dispose();
+                if (VFD1 is not null)
+                    VFD1.Dispose();
 
                 throw new ApplicationException(e.Message);
             }
@@ -235,15 +238,16 @@ namespace Switchboard
                 {
                     try
                     {
-                        // If this read throws NullReferenceException, the reference is left out of
-                        // this pass and is not marked as read.
+                        // If this read throws NullReferenceException, the meter gave no reading and
+                        // the pass fails.
                         double reading = (await References[i].Item1.ReadNetValueAsync(new List<string>() { "" }, new List<int>() { 0 }))[0];
                         standardReadingTempList.Add((References[i].Item1, reading));
                         standardReadingsCellsTempList.Add((References[i].Item1, reading, References[i].Item2));
                         referencesRead.Add(i);
                     }
-                    catch (NullReferenceException)
+                    catch (NullReferenceException e)
                     {
+                        throw new System.IO.IOException("No reading from reference meter " + References[i].Item1.ConnectionName, e);
                     }
                 }
                 else
@@ -254,7 +258,7 @@ namespace Switchboard
                     // the meter is queried once for all its channels.
                     for (int j = 0; j < References.Count; j++)
                     {
-                        if ((References[i].Item1 as MeterChannel).meter == (References[j].Item1 as MeterChannel).meter)
+                        if ((References[i].Item1 as MeterChannel).meter == (References[j].Item1 as MeterChannel)?.meter)
                         {
                             referencesRead.Add(j);
                             referencesToRead.Add(j);
@@ -304,6 +308,10 @@ namespace Switchboard
                 standardReadingsCellsTempList.ForEach(x => standardReadingsCells.Add(x));
                 uutReadingsTempList.ForEach(x => uutReadings.Add(x));
             }
+            // Readings are put in reference order, so each lines up with its tare.
+            List<IMeters> referenceMeters = References.Select(x => x.Item1).ToList();
+            standardReadings = standardReadings.OrderBy(x => referenceMeters.IndexOf(x.Item1)).ToList();
+            standardReadingsCells = standardReadingsCells.OrderBy(x => referenceMeters.IndexOf(x.Item1)).ToList();
             // Current readings are replaced only after the whole pass completes, so readers never
             // see a partly built set.
             CurrentReadingsForUUTsForSwitchboardToRead = uutReadings;
@@ -332,12 +340,17 @@ namespace Switchboard
             {
                 throw new ArgumentException("Invalid Reference Meter");
             }
-            // Connection names past index 1 are rebuilt from the current References on every
-            // change.
-            while (Connections.Count > 2)
+            // Connection names past index 2 (stepper, IO module, VFD) are rebuilt from the current
+            // References on every change.
+            while (Connections.Count > 3)
                 Connections.RemoveAt(Connections.Count - 1);
+            // Each meter is subscribed once, and a removed meter no longer.
+            if (e.OldItems != null)
+                foreach ((IMeters, LoadCellParameters) reference in e.OldItems)
+                    reference.Item1.FatalError -= FatalErrorHandle;
             foreach (var reference in References)
             {
+                reference.Item1.FatalError -= FatalErrorHandle;
                 reference.Item1.FatalError += FatalErrorHandle;
                 Connections.Add(reference.Item1.ConnectionName);
             }
@@ -466,8 +479,10 @@ namespace Switchboard
             }
             if (References is not null)
             {
+                References.CollectionChanged -= UpdateReferences;
                 foreach (var reference in References)
                 {
+                    reference.Item1.FatalError -= FatalErrorHandle;
                     reference.Item1.Dispose();
                 }
             }

@@ -229,16 +229,16 @@ namespace Switchboard
                     try
                     {
                         // A standalone meter gets one empty unit and channel 0, and the first
-                        // value is used. On a NullReferenceException the reference is left out of
-                        // this pass.
+                        // value is used. A meter that gives no reading fails the pass.
                         double reading = (await References[i].Item1.ReadNetValueAsync(new List<string> { "" }, new List<int> { 0 }))[0];
                         standardReadingTempList.Add((References[i].Item1, reading));
                         standardReadingsCellsTempList.Add((References[i].Item1, reading, References[i].Item2));
                         referencesRead.Add(i);
 
                     }
-                    catch (NullReferenceException)
+                    catch (NullReferenceException e)
                     {
+                        throw new System.IO.IOException("No reading from reference meter " + References[i].Item1.ConnectionName, e);
                     }
                 }
                 else
@@ -249,7 +249,7 @@ namespace Switchboard
                     {
                         // This collects every reference on the same meter, including i itself, and
                         // marks them as read.
-                        if ((References[i].Item1 as MeterChannel).meter == (References[j].Item1 as MeterChannel).meter)
+                        if ((References[i].Item1 as MeterChannel).meter == (References[j].Item1 as MeterChannel)?.meter)
                         {
                             referencesRead.Add(j);
                             referencesToRead.Add(j);
@@ -303,6 +303,10 @@ namespace Switchboard
                 uutReadingsTempList.ForEach(x => uutReadings.Add(x));
             }
 
+            // Readings are put in reference order, so each lines up with its tare.
+            List<IMeters> referenceMeters = References.Select(x => x.Item1).ToList();
+            standardReadings = standardReadings.OrderBy(x => referenceMeters.IndexOf(x.Item1)).ToList();
+            standardReadingsCells = standardReadingsCells.OrderBy(x => referenceMeters.IndexOf(x.Item1)).ToList();
             CurrentReadingsForUUTsForSwitchboardToRead = uutReadings;
             CurrentStandardReadings = standardReadingsCells;
 
@@ -355,12 +359,17 @@ namespace Switchboard
                     throw new ArgumentException("Invalid Reference Meter");
                 }
             }
-            // Keeps only the first two connection names (stepper and IO module) before adding the
-            // references again, so repeated changes don't pile up duplicate names.
-            while (Connections.Count > 2)
+            // Keeps only the first three connection names (stepper, IO module and VFD) before adding
+            // the references again, so repeated changes don't pile up duplicate names.
+            while (Connections.Count > 3)
                 Connections.RemoveAt(Connections.Count - 1);
+            // Each meter is subscribed once, and a removed meter no longer.
+            if (e.OldItems != null)
+                foreach ((IMeters, LoadCellParameters) meter in e.OldItems)
+                    meter.Item1.FatalError -= FatalErrorHandle;
             foreach ((IMeters, LoadCellParameters) meter in References)
             {
+                meter.Item1.FatalError -= FatalErrorHandle;
                 meter.Item1.FatalError += FatalErrorHandle;
                 Connections.Add(meter.Item1.ConnectionName);
             }
@@ -395,7 +404,7 @@ namespace Switchboard
         #region Constructors
         /// <summary>
         /// The connections list must hold, in order: stepper, IO module, VFD. If any step fails,
-        /// the stepper and IO module created so far are disposed, and the failure is rethrown as an
+        /// the stepper, IO module and VFD created so far are disposed, and the failure is rethrown as an
         /// ApplicationException carrying only the message.
         /// </summary>
         public Switchboardv2(List<double> pressSensCoeffs, double[,] pressureTripCorrectionMap, double stepperRatio, double plungerRange, double pumpRatio, ref ObservableCollection<(IMeters, LoadCellParameters)> refs, List<string> connections = null)
@@ -414,11 +423,6 @@ namespace Switchboard
                 VFD1 = new VFDs.FujiMiniVFD(connections[2]);
                 connectionNames.Add(VFD1.ConnectionName);
 
-                // Runs before PinsTurnedOffByHeartbeat is filled, so at this point the module gets
-                // empty pin lists.
-                HeartbeatReset();
-
-
                 Plunger = new StepperPlunger(StepperDriver1, 1, stepperRatio, plungerRange);
                 LoopPressSensor = new ProOpenPressureSensor(IOModule1, pressSensCoeffs, 2, 1);
                 // PumpEnableAddress "1,5" becomes {1, 5} as module and pin.
@@ -436,6 +440,8 @@ namespace Switchboard
                 PinsTurnedOffByHeartbeat.Add(new int[] { Convert.ToInt32(JackFillValveAddress.Split(',')[0]), Convert.ToInt32(JackFillValveAddress.Split(',')[1]) });
                 PinsTurnedOffByHeartbeat.Add(new int[] { Convert.ToInt32(JackDrainValveAddress.Split(',')[0]), Convert.ToInt32(JackDrainValveAddress.Split(',')[1]) });
                 PinsTurnedOffByHeartbeat.Add(new int[] { Convert.ToInt32(SysSlowDrainValveAddress.Split(',')[0]), Convert.ToInt32(SysSlowDrainValveAddress.Split(',')[1]) });
+                // Armed once the pin lists are filled.
+                HeartbeatReset();
 
                 Connections = connectionNames;
                 References = refs;
@@ -459,6 +465,8 @@ namespace Switchboard
                 {
                     IOModule1.Dispose();
                 }
+                if (VFD1 != null)
+                    VFD1.Dispose();
 
                 throw new ApplicationException(ex.Message);
             }
@@ -645,8 +653,10 @@ namespace Switchboard
             }
             if(References != null)
             {
+                References.CollectionChanged -= UpdateReferences;
                 foreach((IMeters, LoadCellParameters) item in References)
                 {
+                    item.Item1.FatalError -= FatalErrorHandle;
                     item.Item1.Dispose();
                 }
             }
