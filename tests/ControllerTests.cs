@@ -32,13 +32,16 @@ public class ControllerTests
         var rig = Recording.Wrap(Loop.DevelopmentRig(), out var recording);
         using var loop = new Loop(rig);
         recording.Calls.Clear();
+        // A loop thread slow to start, as on a busy machine.
+        recording.BeforeCall = name => { if (name == "TurnLightOff") Thread.Sleep(200); };
 
         loop.Command(0);
         loop.Controller.Start();
         int scans = loop.Scans;
         Assert.True(loop.WaitFor(() => loop.Scans > scans + 5));
 
-        // Each loop thread turns the light off once as it starts.
+        // The second Start returns at once, and each loop thread turns the light off once as it starts.
+        Assert.Equal(1, recording.Names().Count(x => x == "HeartbeatReset"));
         Assert.Equal(1, recording.Names().Count(x => x == "TurnLightOff"));
     }
 

@@ -11,6 +11,8 @@ public class Recording : DispatchProxy
 {
     private ISwitchboard Target;
     public readonly ConcurrentQueue<(string Name, object[] Args)> Calls = new ConcurrentQueue<(string, object[])>();
+    /// <summary>Runs with each call's name before the call is handed on.</summary>
+    public Action<string> BeforeCall = name => { };
 
     public static ISwitchboard Wrap(ISwitchboard target, out Recording recording)
     {
@@ -26,6 +28,7 @@ public class Recording : DispatchProxy
     protected override object Invoke(MethodInfo method, object[] args)
     {
         Calls.Enqueue((method.Name, args));
+        BeforeCall(method.Name);
         try
         {
             return method.Invoke(Target, args);
